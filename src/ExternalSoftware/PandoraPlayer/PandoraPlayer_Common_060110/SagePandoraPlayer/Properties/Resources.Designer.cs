@@ -1,0 +1,49 @@
+namespace SagePandoraPlayer.Properties
+{
+    using System.Runtime.CompilerServices;
+    using System.Diagnostics;
+    using System.Globalization;
+    using System.ComponentModel;
+    using System.Resources;
+    using System.CodeDom.Compiler;
+    using System.Diagnostics.CodeAnalysis;
+    
+    [GeneratedCode("System.Resources.Tools.StronglyTypedResourceBuilder", "2.0.0.0"), DebuggerNonUserCode, CompilerGenerated]
+    internal class Resources
+    {
+        
+        private static ResourceManager resourceMan;
+        private static CultureInfo resourceCulture;
+        
+        internal Resources()
+        {
+        }
+
+        [EditorBrowsable(EditorBrowsableState.Advanced)]
+        internal static ResourceManager ResourceManager
+        {
+            get
+            {
+                if (ReferenceEquals(resourceMan, null))
+                {
+                    ResourceManager manager = new ResourceManager("SagePandoraPlayer.Properties.Resources", typeof(Resources).Assembly);
+                    resourceMan = manager;
+                }
+                return resourceMan;
+            }
+        }
+
+        [EditorBrowsable(EditorBrowsableState.Advanced)]
+        internal static CultureInfo Culture
+        {
+            get
+            {
+                return resourceCulture;
+            }
+            set
+            {
+                resourceCulture = value;
+            }
+        }
+    }
+}
