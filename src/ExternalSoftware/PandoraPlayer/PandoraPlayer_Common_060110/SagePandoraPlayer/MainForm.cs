@@ -408,6 +408,7 @@ namespace SagePandoraPlayer
         protected override void OnClosed(EventArgs e)
         {
             SendMsgToAllListeners("PandoraEnded");
+            StopListening();
         }
 
         private void SendKeyToPlayer(int keyId)
