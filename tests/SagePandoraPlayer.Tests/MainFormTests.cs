@@ -45,12 +45,13 @@ namespace SagePandoraPlayer.Tests
         // A SageTV port: each connection the form makes to it is one message.
         private class FakeSage
         {
-            private readonly TcpListener m_Listener = new TcpListener(IPAddress.Any, 0);
+            private readonly TcpListener m_Listener;
             private readonly BlockingCollection<string> m_Msgs = new BlockingCollection<string>();
             public readonly int Port;
 
-            public FakeSage()
+            public FakeSage(int nPort = 0)
             {
+                m_Listener = new TcpListener(IPAddress.Any, nPort);
                 m_Listener.Start();
                 Port = ((IPEndPoint)m_Listener.LocalEndpoint).Port;
                 Thread thread = new Thread(Accept);
@@ -60,12 +61,23 @@ namespace SagePandoraPlayer.Tests
 
             private void Accept()
             {
-                while (true)
+                try
                 {
-                    using (TcpClient client = m_Listener.AcceptTcpClient())
-                    using (StreamReader reader = new StreamReader(client.GetStream(), Encoding.Default))
-                        m_Msgs.Add(reader.ReadToEnd());
+                    while (true)
+                    {
+                        using (TcpClient client = m_Listener.AcceptTcpClient())
+                        using (StreamReader reader = new StreamReader(client.GetStream(), Encoding.Default))
+                            m_Msgs.Add(reader.ReadToEnd());
+                    }
                 }
+                catch (Exception)
+                { }
+            }
+
+            // SageTV exits without a Disconnect: its port no longer takes connections.
+            public void Stop()
+            {
+                m_Listener.Stop();
             }
 
             public string Next(int nTimeout = 10000)
@@ -130,6 +142,22 @@ namespace SagePandoraPlayer.Tests
         }
 
         [Fact]
+        public void APortThatNoLongerListensIsDroppedAndTheOthersStillGetEvents()
+        {
+            FakeSage gone = Connect();
+            FakeSage sage = Connect();
+            Assert.Equal("PandoraStarted", sage.Next());
+            gone.Stop();
+
+            PageEvent("SongPlayed||songName||Waterloo");
+            Assert.Equal("SongPlayed||songName||Waterloo", sage.Next());
+            FakeSage back = new FakeSage(gone.Port);
+            PageEvent("SongEnded||songName||Waterloo");
+            Assert.Equal("SongEnded||songName||Waterloo", sage.Next());
+            Assert.Null(back.Next(1000));
+        }
+
+        [Fact]
         public void DisconnectOfTheLastPortStopsEventsAndForgetsThem()
         {
             FakeSage sage = Connect();
@@ -175,6 +203,7 @@ namespace SagePandoraPlayer.Tests
             FakeSage sage = Connect();
             Assert.Equal("PandoraStarted", sage.Next());
 
+            Send("PlayStation&sh123"); // fails here: Mono's WebBrowser loads no page
             Send("Disconnect&1");
             Send("PlayStation&x");
             Send("Command&javascript:launchStation()");

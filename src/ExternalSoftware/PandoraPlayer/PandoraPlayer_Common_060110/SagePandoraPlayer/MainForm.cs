@@ -150,10 +150,15 @@ namespace SagePandoraPlayer
                 while (m_bListen)
                 {
                     Socket socket = m_Listener.AcceptSocket();
-                    Byte[] b = new Byte[socket.ReceiveBufferSize];
-                    int i = socket.Receive(b);
-                    String rcvString = System.Text.Encoding.Default.GetString(b, 0, i);
-                    ReceiveNetMsg(rcvString);
+                    try
+                    {
+                        Byte[] b = new Byte[socket.ReceiveBufferSize];
+                        int i = socket.Receive(b);
+                        String rcvString = System.Text.Encoding.Default.GetString(b, 0, i);
+                        ReceiveNetMsg(rcvString);
+                    }
+                    catch (Exception)
+                    { }
                     socket.Close();
                 }
             }
@@ -181,7 +186,16 @@ namespace SagePandoraPlayer
         {
             for (int i = 0; i < m_Ports.Count; i++)
             {
-                TcpClient client = new TcpClient("", (int)m_Ports[i]);
+                TcpClient client;
+                try
+                {
+                    client = new TcpClient("", (int)m_Ports[i]);
+                }
+                catch (SocketException)
+                {
+                    m_Ports.RemoveAt(i--);
+                    continue;
+                }
                 Byte[] b = System.Text.Encoding.Default.GetBytes(s);
 
                 client.GetStream().Write(b, 0, b.Length);
