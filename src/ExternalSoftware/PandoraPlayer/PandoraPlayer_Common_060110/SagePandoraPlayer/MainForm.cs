@@ -339,7 +339,7 @@ namespace SagePandoraPlayer
 
         #endregion
 
-        #region Svchost Functions
+        #region Player Functions
         private void LoadPlayer()
         {
             if (songBrowser == null)
