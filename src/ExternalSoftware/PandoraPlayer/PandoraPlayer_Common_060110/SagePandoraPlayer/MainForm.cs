@@ -216,8 +216,7 @@ namespace SagePandoraPlayer
         string m_Msg = "";
         private void HandleIncomingMessage()
         {
-            string msg = m_Msg;
-            string[] parts = msg.Split('&');
+            string[] parts = m_Msg.Split('&');
 
             if (parts.Length < 1)
             {
@@ -267,18 +266,17 @@ namespace SagePandoraPlayer
                 case "Command":
                     if (parts.Length > 1 && parts[1].StartsWith("javascript:"))
                     {
-                        string command = parts[1];
-                        string[] tmp1 = command.Split('\'');
+                        string[] commandParts = parts[1].Split('\'');
 
-                        if (tmp1.Length < 2 || songBrowser == null)
+                        if (commandParts.Length < 2 || songBrowser == null)
                             break;
 
-                        if (tmp1[0].IndexOf("_ARTIST") >= 0)
-                            songBrowser.Document.InvokeScript("bookmarkArtist", new object[] { tmp1[1] });
-                        else if (tmp1[0].IndexOf("_TRACK") >= 0)
-                            songBrowser.Document.InvokeScript("bookmarkSong", new object[] { tmp1[1] });
-                        else if (tmp1[0].IndexOf("launchStation") >= 0)
-                            songBrowser.Document.InvokeScript("createStation", new object[] { tmp1[1] });
+                        if (commandParts[0].IndexOf("_ARTIST") >= 0)
+                            songBrowser.Document.InvokeScript("bookmarkArtist", new object[] { commandParts[1] });
+                        else if (commandParts[0].IndexOf("_TRACK") >= 0)
+                            songBrowser.Document.InvokeScript("bookmarkSong", new object[] { commandParts[1] });
+                        else if (commandParts[0].IndexOf("launchStation") >= 0)
+                            songBrowser.Document.InvokeScript("createStation", new object[] { commandParts[1] });
                     }
                     break;
                 case "PlayPause":
@@ -313,12 +311,11 @@ namespace SagePandoraPlayer
                     Thread.Sleep(1000);
 
                     // Default to Sage process name
-                    Process pFindWindow = FindProcess("SageTV");
-                    if (pFindWindow != null)
+                    Process pSage = FindProcess("SageTV");
+                    if (pSage != null)
                     {
                         // Setting foreground window again for SageTV.
-                        IntPtr Sageh = pFindWindow.MainWindowHandle;
-                        SetForegroundWindow(Sageh.ToInt32());
+                        SetForegroundWindow(pSage.MainWindowHandle.ToInt32());
                     }
                     break;
                 }
