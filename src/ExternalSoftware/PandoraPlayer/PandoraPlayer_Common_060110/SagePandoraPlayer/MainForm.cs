@@ -457,12 +457,8 @@ namespace SagePandoraPlayer
             System.Text.StringBuilder strBuilder = new System.Text.StringBuilder(50);
             GetClassName(hWnd, strBuilder, 50);
             if (strBuilder.ToString() == "MacromediaFlashPlayerActiveX")
-            {
                 flashHandles.Add(hWnd);
-                return 1;
-            }
-            else
-                return 1;
+            return 1;
         }
 
         private Process FindProcess(string sName)
